@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -92,9 +93,11 @@ namespace QuasaVik.Prestarter
         {
             get
             {
+                string ru = ConfigurationManager.AppSettings["RuMirror"] ?? RuMirror;
+                string com = ConfigurationManager.AppSettings["ComMirror"] ?? ComMirror;
                 return region == "ru"
-                    ? new[] { RuMirror, ComMirror }
-                    : new[] { ComMirror, RuMirror };
+                    ? new[] { ru, com }
+                    : new[] { com, ru };
             }
         }
 

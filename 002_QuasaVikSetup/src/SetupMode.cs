@@ -1,0 +1,10 @@
+namespace QuasaVik.Setup
+{
+	// Что делает запуск установщика: по аргументам командной строки (App.OnStartup)
+	public enum SetupMode
+	{
+		Install,
+		UninstallConfirm,
+		UninstallRun
+	}
+}
