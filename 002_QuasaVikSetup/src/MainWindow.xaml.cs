@@ -23,6 +23,7 @@ namespace QuasaVik.Setup
 					break;
 				case SetupMode.UninstallConfirm:
 					MessageText.Text = "Удалить QuasaVik с компьютера?";
+					PurgeCheck.Content = "Удалить также настройки и сохранения:\n" + Installer.GameDataDir;
 					PurgeCheck.Visibility = Visibility.Visible;
 					ActionButton.Content = "Да";
 					CloseButton.Content = "Нет";

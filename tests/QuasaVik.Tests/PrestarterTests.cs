@@ -158,7 +158,7 @@ namespace QuasaVik.Tests
 
             await Run("ru", acceptAssets: false);
             Assert.False(Directory.Exists(AssetsPath));
-            LaunchedWith();
+            Assert.Contains("-jar", LaunchedWith());
 
             // Через 30 дней предлагается обновление; отказ оставляет установленную Java.
             asked.Clear();
@@ -176,7 +176,7 @@ namespace QuasaVik.Tests
         public async Task PartialDownloadIsContinuedOnlyWhenItsTagMatches(bool tagMatches, int partLength)
         {
             Publish("ru");
-            await Run("ru", acceptAssets: true);
+            await Run("ru");
             File.Delete(JarPath);
 
             // Начало .part нарочно не совпадает с файлом: докачка его сохранит.
