@@ -78,8 +78,9 @@ namespace QuasaVik.Setup
 			}
 			catch (Exception ex)
 			{
-				Installer.Log("Ошибка: " + Installer.Describe(ex));
-				MessageText.Text = "Не удалось: " + Installer.Describe(ex) + "\n\nПодробности в файле:\n" + Installer.LogPath;
+				string summary = Installer.Describe(ex);
+				Installer.Log("Ошибка: " + summary);
+				MessageText.Text = "Не удалось: " + summary + "\n\nПодробности в файле:\n" + Installer.LogPath;
 				ActionButton.IsEnabled = true;
 			}
 			CloseButton.IsEnabled = true;

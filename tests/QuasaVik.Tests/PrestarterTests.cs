@@ -117,9 +117,11 @@ namespace QuasaVik.Tests
             asked.Clear();
             string mirrorJar = Path.Combine(mirror.Folder("com"), "QuasaVik.jar");
             DateTime published = File.GetLastWriteTimeUtc(mirrorJar);
+            byte[] changed = Bytes(jar.Length, 2);
+            byte[] untagged = Bytes(jar.Length, 3);
 
             // Тот же ETag (время и размер): лаунчер не качается заново.
-            File.WriteAllBytes(mirrorJar, Bytes(jar.Length, 2));
+            File.WriteAllBytes(mirrorJar, changed);
             File.SetLastWriteTimeUtc(mirrorJar, published);
             await Run("com");
             Assert.Empty(asked);
@@ -128,20 +130,20 @@ namespace QuasaVik.Tests
             // Другой ETag: скачан новый.
             File.SetLastWriteTimeUtc(mirrorJar, published.AddHours(1));
             await Run("com");
-            Assert.Equal(Bytes(jar.Length, 2), File.ReadAllBytes(JarPath));
+            Assert.Equal(changed, File.ReadAllBytes(JarPath));
             Assert.Equal(mirror.ETag("com", "QuasaVik.jar"), File.ReadAllText(JarPath + ".tag"));
 
             // Маячка нет, размер тот же: сверка по SHA-256.
             File.Delete(JarPath + ".tag");
-            File.WriteAllBytes(mirrorJar, Bytes(jar.Length, 3));
+            File.WriteAllBytes(mirrorJar, untagged);
             await Run("com");
-            Assert.Equal(Bytes(jar.Length, 3), File.ReadAllBytes(JarPath));
+            Assert.Equal(untagged, File.ReadAllBytes(JarPath));
             Assert.True(File.Exists(JarPath + ".tag"));
 
             // Зеркала не отдают лаунчер: запускается тот, что есть.
             File.Delete(mirrorJar);
             await Run("com");
-            Assert.Equal(Bytes(jar.Length, 3), File.ReadAllBytes(JarPath));
+            Assert.Equal(untagged, File.ReadAllBytes(JarPath));
             Assert.Contains("-jar", LaunchedWith());
             Assert.Empty(asked);
         }
