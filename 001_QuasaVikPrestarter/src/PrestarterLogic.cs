@@ -269,8 +269,12 @@ namespace QuasaVik.Prestarter
             await Download(AssetsFile, assetsZip);
 
             Status("Распаковка ресурсов Minecraft...");
-            Directory.CreateDirectory(assetsPath);
-            Extract(assetsZip, assetsPath);
+            // Папка ресурсов появляется только целой: по ней решают, предлагать ли ресурсы снова.
+            string extractingPath = assetsPath + "-temp";
+            if (Directory.Exists(extractingPath))
+                DeleteDirectory(extractingPath);
+            Extract(assetsZip, extractingPath);
+            Directory.Move(extractingPath, assetsPath);
             SafeDelete(assetsZip);
         }
 

@@ -206,6 +206,18 @@ namespace QuasaVik.Tests
             var broken = await Assert.ThrowsAsync<Exception>(() => Run("ru"));
             Assert.StartsWith("Архив повреждён", broken.Message);
             Assert.False(File.Exists(Path.Combine(basePath, "java-temp.zip")));
+
+            mirror.Clear();
+            Publish("com");
+            File.WriteAllBytes(Path.Combine(mirror.Folder("com"), "assets.zip"), Bytes(4096, 5));
+            broken = await Assert.ThrowsAsync<Exception>(() => Run("ru"));
+            Assert.StartsWith("Архив повреждён", broken.Message);
+            mirror.Clear();
+            Publish("com");
+            asked.Clear();
+            await Run("ru");
+            Assert.Equal(new[] { AssetsTitle }, asked);
+            Assert.True(File.Exists(Path.Combine(AssetsPath, "indexes", "1.json")));
         }
     }
 }
