@@ -28,7 +28,6 @@ namespace QuasaVik.Prestarter
         private static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(60);
 
         /// How many times to try each mirror before moving on to the next one.
-
         private const int AttemptsPerMirror = 3;
 
         public class DownloadProgress
@@ -68,9 +67,7 @@ namespace QuasaVik.Prestarter
         public event Func<string, string, Task<bool>> OnDialogNeeded;
 
         /// <param name="basePath">Directory for downloaded files.</param>
-
         /// <param name="region">Region: "ru" or "com".</param>
-
         public PrestarterLogic(string basePath, string region)
         {
             this.basePath = basePath;
@@ -88,7 +85,6 @@ namespace QuasaVik.Prestarter
         }
 
         /// Mirrors in order of priority - the chosen region goes first, the other one is the fallback.
-
         private string[] Mirrors
         {
             get
@@ -317,15 +313,10 @@ namespace QuasaVik.Prestarter
         }
 
         /// <summary>
-
         /// Puts the file into the temp file.
-
-
-
         /// Tries mirrors in order and retries each one after network failures.
         /// A rejection by the mirror (4xx) is not retried - goes straight to the next mirror.
         /// Each attempt continues a partially downloaded file.
-
         /// </summary>
         private async Task<string> FetchToTemp(string fileName, string tempPath, string tagPath)
         {
@@ -517,9 +508,7 @@ namespace QuasaVik.Prestarter
         }
 
         /// <summary>
-
         /// Get info about remote file.
-
         /// </summary>
         private async Task<RemoteFileInfo> Head(string fileName)
         {
@@ -555,9 +544,7 @@ namespace QuasaVik.Prestarter
         }
 
         /// <summary>
-
         /// Download remote bytes.
-
         /// </summary>
         private async Task<RemoteFileBody> GetBytes(string fileName)
         {
@@ -679,7 +666,6 @@ namespace QuasaVik.Prestarter
         /// Fallback exception suppressor for a task that is no longer awaited -
         /// remaining unobserved Task exceptions could surface later
         /// and appear as a crash in the log belonging to some other operation.
-
         private static void Observe(Task task)
         {
             task.ContinueWith(t => { var _ = t.Exception; },
