@@ -388,7 +388,7 @@ namespace QuasaVik.Prestarter
                 {
                     int status = (int)response.StatusCode;
 
-                    if (status == 416) // Requested Range Not Satisfiable
+                    if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                     {
                         SafeDelete(tempPath);
                         SafeDelete(tagPath);
