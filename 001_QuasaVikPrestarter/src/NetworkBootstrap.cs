@@ -10,12 +10,12 @@ namespace QuasaVik.Prestarter
     {
         /// <summary>
         /// Числовые значения уровней TLS из <see cref="SecurityProtocolType"/>.
-        /// TLS 1.3 в перечислении целевой версии .NET нет, поэтому все уровни
-        /// заданы числами.
+        /// TLS 1.3 в перечислении целевой версии .NET нет, поэтому он
+        /// задан числом.
         /// </summary>
-        private const int Tls10 = 3 << 6;
-        private const int Tls11 = 3 << 8;
-        private const int Tls12 = 3 << 10;
+        private const int Tls10 = (int)SecurityProtocolType.Tls;
+        private const int Tls11 = (int)SecurityProtocolType.Tls11;
+        private const int Tls12 = (int)SecurityProtocolType.Tls12;
         private const int Tls13 = 3 << 12;
 
         public static void Configure()
