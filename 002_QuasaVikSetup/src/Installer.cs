@@ -156,8 +156,7 @@ namespace QuasaVik.Setup
 			var copy = Path.Combine(Path.GetTempPath(), "quasavik-unins-" + Guid.NewGuid().ToString("N") + ".exe");
 			File.Copy(own, copy, overwrite: true);
 
-			bool purge = purgeGameData;
-			var args = "--uninstall-run --target \"" + targetDir + "\"" + (purge ? " --purge" : String.Empty);
+			var args = "--uninstall-run --target \"" + targetDir + "\"" + (purgeGameData ? " --purge" : String.Empty);
 			Process.Start(new ProcessStartInfo { FileName = copy, Arguments = args, UseShellExecute = false });
 			Log("Удаление продолжается из " + copy);
 			return true;
